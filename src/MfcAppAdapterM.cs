@@ -15,6 +15,20 @@ namespace AS.MfcHost
 
         private IntPtr m_Key;
         private static System.Collections.Generic.Dictionary<IntPtr, MfcAppAdapter> m_AdapterDictionary = null;
+
+        private unsafe MfcAppAdapter(IntPtr mfcModuleState, IntPtr hMainWnd)
+        {
+            this.m_Key = mfcModuleState;
+            this.m_MfcModuleState = (AFX_MODULE_STATE*)mfcModuleState.ToPointer();
+            this.m_pHostApp = this.m_MfcModuleState->m_pCurrentWinApp;
+            this.m_pHostApp->m_hMainWnd = hMainWnd;
+        }
+
+        ~MfcAppAdapter()
+        {
+            this.Dispose(false);
+        }
+
         /// <summary>
         /// 指定したコマンドIDのコマンドメッセージを処理します。
         /// </summary>
@@ -32,6 +46,17 @@ namespace AS.MfcHost
 
             return this.OnCmdMsg(nID, 0, 0);
 
+        }
+
+        private unsafe IntPtr GetCreatedView()
+        {
+            return this.m_pHostApp->m_hCreatedView;
+        }
+
+        [return: MarshalAs(UnmanagedType.U1)]
+        private unsafe bool OnCmdMsg(int nID, int nCode, int pExtra)
+        {
+            return this.m_pHostApp->OnCmdMsg(nID, nCode, (void*)pExtra, null);
         }
 
 
@@ -101,6 +126,14 @@ namespace AS.MfcHost
             m_AdapterDictionary.Remove(m_Key);
             ReleaseUnmanaged();
         }
+
+        private unsafe void ReleaseUnmanaged()
+        {
+            this.m_pHostApp->m_hMainWnd = IntPtr.Zero;
+            this.m_pHostApp = null;
+            this.m_MfcModuleState = null;
+        }
+
         /// <summary>
         /// 作成したMFC用adapterをすべて解放します。
         /// </summary>
