@@ -179,6 +179,11 @@ namespace AS.MfcHost
         [HandleProcessCorruptedStateExceptions]
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
+            // 解放済みなら何もしません（同じキーの新しいadapterを登録から外さないため）。
+            if (this.GetModuleState() == IntPtr.Zero)
+            {
+                return;
+            }
             if (disposing)
             {
                 this.UnregisterAndRelease();

@@ -80,7 +80,13 @@ namespace AS.MfcHost.Tests
                 release(adp);
 
                 Assert.Equal(IntPtr.Zero, this.App->m_hMainWnd);
-                Assert.NotSame(adp, MfcAppAdapter.GetMfcAppAdapter(this.m_State, hMainWnd));
+                MfcAppAdapter next = MfcAppAdapter.GetMfcAppAdapter(this.m_State, hMainWnd);
+                Assert.NotSame(adp, next);
+
+                // Disposing the released adapter again leaves the state's new adapter in place.
+                adp.Dispose();
+                Assert.Same(next, MfcAppAdapter.GetMfcAppAdapter(this.m_State, hMainWnd));
+                Assert.Equal(hMainWnd, this.App->m_hMainWnd);
             }
         }
     }
