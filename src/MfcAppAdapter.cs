@@ -118,7 +118,7 @@ namespace AS.MfcHost
         /// <returns></returns>
         public unsafe IntPtr GetCreatedWnd()
         {
-            return (IntPtr)(*((int*)(((IntPtr)this.m_pHostApp) + 0xd0)));
+            return (IntPtr)this.m_pHostApp->m_hCreatedWnd;
         }
 
         private void UnregisterAndRelease()

@@ -25,7 +25,7 @@ public unsafe struct CHostApp
     [FieldOffset(0x20)] public IntPtr m_hMainWnd;
     // 作成されたがアタッチされていないビュー（なければ 0）
     [FieldOffset(0x28)] public IntPtr m_hCreatedView;
-    // 作成されたウィンドウ（MfcAppAdapter.GetCreatedWnd() が 0xd0 から読む）
+    // 作成されたウィンドウ
     [FieldOffset(0xd0)] public int m_hCreatedWnd;
 
     // コマンドマップ: ID_FILE_NEW と ID_APP_ABOUT の CN_COMMAND を処理します。
