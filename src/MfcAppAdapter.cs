@@ -66,8 +66,7 @@ namespace AS.MfcHost
         /// <returns></returns>
         public unsafe IntPtr GetModuleState()
         {
-            IntPtr moduleState = new IntPtr((void*)m_MfcModuleState);
-            return moduleState;
+            return new IntPtr(m_MfcModuleState);
         }
 
         /// <summary>
@@ -109,8 +108,7 @@ namespace AS.MfcHost
             System.Reflection.Assembly asm = System.Reflection.Assembly.Load(assemblyName);
             // ModuleState クラスに定義されている GetModuleState() を実行して、内部で保持しているAFX_MODULE_STATEのポインタを取得します。
             IntPtr mfcModuleState = (IntPtr)asm.GetType(rootNamespace + ".ModuleState").GetMethod("GetModuleState").Invoke(null, null);
-            MfcAppAdapter adp = GetMfcAppAdapter(mfcModuleState, hMainWnd);
-            return adp;
+            return GetMfcAppAdapter(mfcModuleState, hMainWnd);
         }
         /// <summary>
         /// 生成されたウィンドウのハンドルを返します。
@@ -145,12 +143,7 @@ namespace AS.MfcHost
                 m_AdapterDictionary.Keys.CopyTo(keys, 0);
                 for (int i = 0; i < keys.Length; i++)
                 {
-                    IntPtr key = keys[i];
-                    IDisposable d = m_AdapterDictionary[key] as IDisposable;
-                    if (d != null)
-                    {
-                        d.Dispose();
-                    }
+                    m_AdapterDictionary[keys[i]].Dispose();
                 }
                 m_AdapterDictionary.Clear();
             }
@@ -163,11 +156,7 @@ namespace AS.MfcHost
         {
             if (m_AdapterDictionary != null && m_AdapterDictionary.ContainsKey(mfcModuleState))
             {
-                IDisposable d = m_AdapterDictionary[mfcModuleState] as IDisposable;
-                if (d != null)
-                {
-                    d.Dispose();
-                }
+                m_AdapterDictionary[mfcModuleState].Dispose();
                 m_AdapterDictionary.Remove(mfcModuleState);
             }
         }
